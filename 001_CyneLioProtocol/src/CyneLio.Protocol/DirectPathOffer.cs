@@ -1,0 +1,9 @@
+using System.Net;
+
+namespace PritaLio.Protocol;
+
+public sealed record DirectPathOffer(
+    Guid SessionId,
+    EndpointRole PeerRole,
+    IPEndPoint PeerEndpoint,
+    byte[] AuthenticationKey);

@@ -1,0 +1,3 @@
+namespace PritaLio.Protocol;
+
+public sealed record RelayFrame(RelayRoutingHeader Header, byte[] Payload);

@@ -1,0 +1,9 @@
+namespace PritaLio.Tray;
+
+internal enum NotMeterCompatibilityResult
+{
+    NotInstalled,
+    AlreadyEnabled,
+    Enabled,
+    Failed
+}

@@ -1,0 +1,7 @@
+namespace PritaLio.UpdateBootstrap;
+
+internal enum BootstrapMode
+{
+    Stage,
+    Apply,
+}
