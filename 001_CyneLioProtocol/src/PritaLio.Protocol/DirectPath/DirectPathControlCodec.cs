@@ -82,9 +82,9 @@ public static class DirectPathControlCodec
     }
 
     private static bool IsKnown(DirectPathControlType type) =>
-        type is DirectPathControlType.Initiate or DirectPathControlType.Acknowledge or
-            DirectPathControlType.Confirmed;
+        type is DirectPathControlType.Probe or DirectPathControlType.Acknowledgement or
+            DirectPathControlType.DataAcknowledgement;
 
     private static bool IsEndpoint(EndpointRole role) =>
-        role is EndpointRole.Initiator or EndpointRole.Responder;
+        role is EndpointRole.Client or EndpointRole.Exit;
 }

@@ -106,8 +106,8 @@ public static class DirectPathDiagnosticControlCodec
     }
 
     private static bool IsKnown(DirectPathDiagnosticControlType type) =>
-        type is >= DirectPathDiagnosticControlType.Initiate and <= DirectPathDiagnosticControlType.TimeoutReason;
+        type is >= DirectPathDiagnosticControlType.Prepare and <= DirectPathDiagnosticControlType.ReverseRunResult;
 
     private static bool IsEndpoint(EndpointRole role) =>
-        role is EndpointRole.Initiator or EndpointRole.Responder;
+        role is EndpointRole.Client or EndpointRole.Exit;
 }
