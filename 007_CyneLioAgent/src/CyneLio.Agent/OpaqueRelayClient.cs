@@ -46,7 +46,7 @@ public sealed class OpaqueRelayClient : IAsyncDisposable {
     private OpaqueRelayClient(AgentOptions options, IPEndPoint relayEndpoint, Action<string>? log) {
         _options = options;
         _role = options.ParsedRole;
-        _peerRole = _role == EndpointRole.Client ? EndpointRole.ServerPeer : EndpointRole.Client;
+        _peerRole = _role == EndpointRole.Client ? EndpointRole.Exit : EndpointRole.Client;
         _uplinkKey = options.ParsedUplinkKey;
         _downlinkKey = options.ParsedDownlinkKey;
         _log = log ?? Console.WriteLine;
@@ -103,7 +103,7 @@ public sealed class OpaqueRelayClient : IAsyncDisposable {
 
         using var retryTimer = new PeriodicTimer(TimeSpan.FromSeconds(2));
         while (true) {
-            await SendUplinkAsync(RelayFrameType.PublicKey, ownPublicKey, cancellationToken).ConfigureAwait(false);
+            await SendUplinkAsync(RelayFrameType.PeerPublicKey, ownPublicKey, cancellationToken).ConfigureAwait(false);
             if (_peerPublicKey.Task.IsCompleted) break;
             var tick = retryTimer.WaitForNextTickAsync(cancellationToken).AsTask();
             var completed = await Task.WhenAny(_peerPublicKey.Task, tick).ConfigureAwait(false);
@@ -114,7 +114,7 @@ public sealed class OpaqueRelayClient : IAsyncDisposable {
 
         var peer = await _peerPublicKey.Task.WaitAsync(cancellationToken).ConfigureAwait(false);
         for (var repeat = 0; repeat < 3; repeat++) {
-            await SendUplinkAsync(RelayFrameType.PublicKey, ownPublicKey, cancellationToken).ConfigureAwait(false);
+            await SendUplinkAsync(RelayFrameType.PeerPublicKey, ownPublicKey, cancellationToken).ConfigureAwait(false);
             if (repeat < 2) await Task.Delay(100, cancellationToken).ConfigureAwait(false);
         }
         return peer.ToArray();
@@ -148,7 +148,7 @@ public sealed class OpaqueRelayClient : IAsyncDisposable {
     public async Task RunAsync(CancellationToken cancellationToken) {
         _log($"agent {_role.ToString().ToLowerInvariant()} shim listening on 127.0.0.1:{_options.LocalShimPort}");
         using var lifetime = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
-        await SendControlAsync(RelayFrameType.Hello, lifetime.Token).ConfigureAwait(false);
+        await SendControlAsync(RelayFrameType.Register, lifetime.Token).ConfigureAwait(false);
         NatPmpPortMapping? natPmpMapping = null;
         UpnpPortMapping? upnpMapping = null;
         if (_options.EnableDirectPath) {
@@ -179,7 +179,7 @@ public sealed class OpaqueRelayClient : IAsyncDisposable {
             if (natPmpMapping is null && upnpMapping is null) {
                 Volatile.Write(ref _directPortMappingStatus, "unavailable");
             }
-            await SendControlAsync(RelayFrameType.DirectOpen, lifetime.Token).ConfigureAwait(false);
+            await SendControlAsync(RelayFrameType.DirectPathCapability, lifetime.Token).ConfigureAwait(false);
         }
         var workerCounts = ResolveProductionWorkerCounts(_options.ResolvedDataWorkerCount);
         using var uplinkQueue = new LatencyAwareQueue<PooledUplinkDatagram>(
@@ -273,13 +273,13 @@ public sealed class OpaqueRelayClient : IAsyncDisposable {
 
     private async Task ForwardLocalToQueueAsync(LatencyAwareQueue<PooledUplinkDatagram> queue, CancellationToken cancellationToken) {
         EndPoint receiveFrom = new IPEndPoint(IPAddress.Any, 0);
-        var buffer = ArrayPool<byte>.Shared.Rent(RelayFrameCodec.HeaderLength + 1409);
+        var buffer = ArrayPool<byte>.Shared.Rent(RelayFrameCodec.HeaderSize + 1409);
         try {
             while (!cancellationToken.IsCancellationRequested) {
                 SocketReceiveFromResult received;
                 try {
                     received = await _localSocket.ReceiveFromAsync(
-                        buffer.AsMemory(RelayFrameCodec.HeaderLength, 1393),
+                        buffer.AsMemory(RelayFrameCodec.HeaderSize, 1393),
                         SocketFlags.None,
                         receiveFrom,
                         cancellationToken).ConfigureAwait(false);
@@ -289,11 +289,11 @@ public sealed class OpaqueRelayClient : IAsyncDisposable {
                     continue;
                 }
                 if (!((IPEndPoint)received.RemoteEndPoint).Address.Equals(IPAddress.Loopback) ||
-                    received.ReceivedBytes is <= 0 or > RelayFrameCodec.MaximumPayloadLength) {
+                    received.ReceivedBytes is <= 0 or > RelayFrameCodec.MaximumPayloadSize) {
                     Drop();
                     continue;
                 }
-                if (DirectPathControlCodec.IsControlDatagram(buffer.AsSpan(RelayFrameCodec.HeaderLength, received.ReceivedBytes))) {
+                if (DirectPathControlCodec.IsControlDatagram(buffer.AsSpan(RelayFrameCodec.HeaderSize, received.ReceivedBytes))) {
                     Drop();
                     continue;
                 }
@@ -318,7 +318,7 @@ public sealed class OpaqueRelayClient : IAsyncDisposable {
                     continue;
                 }
                 buffer = null!;
-                buffer = ArrayPool<byte>.Shared.Rent(RelayFrameCodec.HeaderLength + 1409);
+                buffer = ArrayPool<byte>.Shared.Rent(RelayFrameCodec.HeaderSize + 1409);
             }
         } finally {
             if (buffer is not null) ArrayPool<byte>.Shared.Return(buffer);
@@ -341,8 +341,8 @@ public sealed class OpaqueRelayClient : IAsyncDisposable {
                         if (directResult == DirectSendResult.Validated) continue;
                     }
                     var sequence = (ulong)Interlocked.Increment(ref _uplinkSequence);
-                    var datagramLength = RelayFrameCodec.HeaderLength + queued.PayloadLength + RelayFrameCodec.AuthenticationTagLength;
-                    var payload = queued.Buffer.AsSpan(RelayFrameCodec.HeaderLength, queued.PayloadLength);
+                    var datagramLength = RelayFrameCodec.HeaderSize + queued.PayloadLength + RelayFrameCodec.AuthenticationTagSize;
+                    var payload = queued.Buffer.AsSpan(RelayFrameCodec.HeaderSize, queued.PayloadLength);
                     if (!RelayFrameCodec.TryEncode(
                             RelayFrameType.Data,
                             _role,
@@ -399,7 +399,7 @@ public sealed class OpaqueRelayClient : IAsyncDisposable {
             if (!dataPathValidated && !_directPath.TryBeginProbationSend())
                 return DirectSendResult.NotSent;
             var sent = await _relaySocket.SendToAsync(
-                    queued.Buffer.AsMemory(RelayFrameCodec.HeaderLength, queued.PayloadLength),
+                    queued.Buffer.AsMemory(RelayFrameCodec.HeaderSize, queued.PayloadLength),
                     SocketFlags.None,
                     endpoint,
                     cancellationToken)
@@ -446,7 +446,7 @@ public sealed class OpaqueRelayClient : IAsyncDisposable {
             return ValidatedDirectSendResult.NotSent;
         try {
             var sent = await _relaySocket.SendToAsync(
-                    buffer.AsMemory(RelayFrameCodec.HeaderLength, payloadLength),
+                    buffer.AsMemory(RelayFrameCodec.HeaderSize, payloadLength),
                     SocketFlags.None,
                     endpoint,
                     cancellationToken)
@@ -474,13 +474,13 @@ public sealed class OpaqueRelayClient : IAsyncDisposable {
         EndPoint receiveFrom = _relayEndpoint.AddressFamily == AddressFamily.InterNetworkV6
             ? new IPEndPoint(IPAddress.IPv6Any, 0)
             : new IPEndPoint(IPAddress.Any, 0);
-        var buffer = ArrayPool<byte>.Shared.Rent(RelayFrameCodec.HeaderLength + RelayFrameCodec.MaximumPayloadLength + RelayFrameCodec.AuthenticationTagLength + 1);
+        var buffer = ArrayPool<byte>.Shared.Rent(RelayFrameCodec.HeaderSize + RelayFrameCodec.MaximumPayloadSize + RelayFrameCodec.AuthenticationTagSize + 1);
         try {
             while (!cancellationToken.IsCancellationRequested) {
                 SocketReceiveFromResult received;
                 try {
                     received = await _relaySocket.ReceiveFromAsync(
-                        buffer.AsMemory(0, RelayFrameCodec.HeaderLength + RelayFrameCodec.MaximumPayloadLength + RelayFrameCodec.AuthenticationTagLength + 1),
+                        buffer.AsMemory(0, RelayFrameCodec.HeaderSize + RelayFrameCodec.MaximumPayloadSize + RelayFrameCodec.AuthenticationTagSize + 1),
                         SocketFlags.None,
                         receiveFrom,
                         cancellationToken).ConfigureAwait(false);
@@ -510,7 +510,7 @@ public sealed class OpaqueRelayClient : IAsyncDisposable {
                     continue;
                 }
                 if (!_options.EnableDirectPath ||
-                    received.ReceivedBytes is <= 0 or > RelayFrameCodec.MaximumPayloadLength ||
+                    received.ReceivedBytes is <= 0 or > RelayFrameCodec.MaximumPayloadSize ||
                     !_directPath.AcceptsDirectDataFrom(remote)) {
                     Drop();
                     continue;
@@ -537,22 +537,22 @@ public sealed class OpaqueRelayClient : IAsyncDisposable {
     }
 
     private async Task HandleRelayDatagramAsync(byte[] buffer, int received, CancellationToken cancellationToken) {
-        if (received > RelayFrameCodec.HeaderLength + RelayFrameCodec.MaximumPayloadLength + RelayFrameCodec.AuthenticationTagLength ||
+        if (received > RelayFrameCodec.HeaderSize + RelayFrameCodec.MaximumPayloadSize + RelayFrameCodec.AuthenticationTagSize ||
             !TryAuthenticateDownlink(buffer.AsSpan(0, received), out var header) ||
             header.PairId != _options.PairId ||
             !_downlinkReplay.TryAccept(header.Epoch, header.Sequence)) {
             Drop();
             return;
         }
-        var payload = buffer.AsMemory(RelayFrameCodec.HeaderLength, checked((int)header.PayloadLength));
+        var payload = buffer.AsMemory(RelayFrameCodec.HeaderSize, checked((int)header.PayloadLength));
         if (IsAuthorizationRevocation(header, payload.Span))
             throw new IOException("The VPN account or connection authorization was revoked.");
-        if (header.Type == RelayFrameType.Acknowledgement && header.Role == EndpointRole.Server && payload.Length == 0) {
+        if (header.Type == RelayFrameType.RegisterAck && header.Role == EndpointRole.Relay && payload.Length == 0) {
             MarkRelayAcknowledged();
             return;
         }
-        if (header.Type == RelayFrameType.DirectCandidate &&
-            header.Role == EndpointRole.Server &&
+        if (header.Type == RelayFrameType.DirectPathOffer &&
+            header.Role == EndpointRole.Relay &&
             _options.EnableDirectPath &&
             DirectPathOfferCodec.TryDecrypt(
                 _options.PairId,
@@ -566,7 +566,7 @@ public sealed class OpaqueRelayClient : IAsyncDisposable {
             if (candidateChanged) _log($"direct-path candidate {offer.PeerEndpoint.Address}:{offer.PeerEndpoint.Port}");
             return;
         }
-        if (header.Type == RelayFrameType.PublicKey && header.Role == _peerRole && payload.Length == 32) {
+        if (header.Type == RelayFrameType.PeerPublicKey && header.Role == _peerRole && payload.Length == 32) {
             _peerPublicKey.TrySetResult(payload.ToArray());
             return;
         }
@@ -585,7 +585,7 @@ public sealed class OpaqueRelayClient : IAsyncDisposable {
         RelayRoutingHeader header,
         ReadOnlySpan<byte> payload) =>
         header.Type == RelayFrameType.Error &&
-        header.Role == EndpointRole.Server &&
+        header.Role == EndpointRole.Relay &&
         payload.SequenceEqual(AuthorizationRevokedPayload);
 
     private static ReadOnlySpan<byte> AuthorizationRevokedPayload => "pair-revoked"u8;
@@ -608,10 +608,10 @@ public sealed class OpaqueRelayClient : IAsyncDisposable {
         while (await timer.WaitForNextTickAsync(cancellationToken).ConfigureAwait(false)) {
             await SendControlAsync(RelayFrameType.KeepAlive, cancellationToken).ConfigureAwait(false);
             if (_options.EnableDirectPath) {
-                await SendControlAsync(RelayFrameType.DirectOpen, cancellationToken).ConfigureAwait(false);
+                await SendControlAsync(RelayFrameType.DirectPathCapability, cancellationToken).ConfigureAwait(false);
             }
             var own = Volatile.Read(ref _ownPublicKey);
-            if (own is not null) await SendUplinkAsync(RelayFrameType.PublicKey, own, cancellationToken).ConfigureAwait(false);
+            if (own is not null) await SendUplinkAsync(RelayFrameType.PeerPublicKey, own, cancellationToken).ConfigureAwait(false);
         }
     }
 
@@ -633,11 +633,11 @@ public sealed class OpaqueRelayClient : IAsyncDisposable {
     }
 
     private async Task SendDirectProbeToPortAsync(int targetPort, CancellationToken cancellationToken) {
-        var buffer = ArrayPool<byte>.Shared.Rent(DirectPathControlCodec.DatagramLength);
+        var buffer = ArrayPool<byte>.Shared.Rent(DirectPathControlCodec.DatagramSize);
         try {
             if (!_directPath.TryCreateProbeToPort(
                     targetPort,
-                    buffer.AsSpan(0, DirectPathControlCodec.DatagramLength),
+                    buffer.AsSpan(0, DirectPathControlCodec.DatagramSize),
                     out var endpoint,
                     out var bytesWritten) || endpoint is null) return;
             var sent = await _relaySocket.SendToAsync(
@@ -659,11 +659,11 @@ public sealed class OpaqueRelayClient : IAsyncDisposable {
         DirectPathControlType type,
         CancellationToken cancellationToken,
         int portOffset = 0) {
-        var buffer = ArrayPool<byte>.Shared.Rent(DirectPathControlCodec.DatagramLength);
+        var buffer = ArrayPool<byte>.Shared.Rent(DirectPathControlCodec.DatagramSize);
         try {
             if (!_directPath.TryCreateControl(
                     type,
-                    buffer.AsSpan(0, DirectPathControlCodec.DatagramLength),
+                    buffer.AsSpan(0, DirectPathControlCodec.DatagramSize),
                     portOffset,
                     out var endpoint,
                     out var bytesWritten) || endpoint is null) return;
@@ -692,7 +692,7 @@ public sealed class OpaqueRelayClient : IAsyncDisposable {
 
     private Task SendControlAsync(RelayFrameType type, CancellationToken cancellationToken) => SendUplinkAsync(type, ReadOnlyMemory<byte>.Empty, cancellationToken);
     private async Task SendUplinkAsync(RelayFrameType type, ReadOnlyMemory<byte> payload, CancellationToken cancellationToken) {
-        var datagramLength = RelayFrameCodec.HeaderLength + payload.Length + RelayFrameCodec.AuthenticationTagLength;
+        var datagramLength = RelayFrameCodec.HeaderSize + payload.Length + RelayFrameCodec.AuthenticationTagSize;
         var buffer = ArrayPool<byte>.Shared.Rent(datagramLength);
         try {
             var sequence = (ulong)Interlocked.Increment(ref _uplinkSequence);

@@ -1,0 +1,210 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Text;
+using CyneLio.Stubs;
+using PritaLio.Agent;
+using PritaLio.Protocol;
+
+namespace CyneLio.Tests;
+
+internal static class TestPairs
+{
+    public static int FreeUdpPort()
+    {
+        using var socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+        socket.Bind(new IPEndPoint(IPAddress.Loopback, 0));
+        return ((IPEndPoint)socket.LocalEndPoint!).Port;
+    }
+
+    public static string Key() => Convert.ToBase64String(RandomNumberGenerator.GetBytes(32));
+
+    public static AgentOptions Options(string role, Guid pairId, int relayPort, int wireGuardPort, bool direct = false) => new()
+    {
+        Role = role,
+        PairId = pairId,
+        RelayHost = "127.0.0.1",
+        RelayPort = relayPort,
+        LocalShimPort = FreeUdpPort(),
+        WireGuardListenPort = wireGuardPort,
+        KeepAliveSeconds = 1,
+        DataWorkerCount = 1,
+        EnableDirectPath = direct,
+        UplinkKey = Key(),
+        DownlinkKey = Key()
+    };
+
+    public static Socket WireGuardSocket()
+    {
+        var socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+        socket.Bind(new IPEndPoint(IPAddress.Loopback, 0));
+        return socket;
+    }
+
+    public static int PortOf(Socket socket) => ((IPEndPoint)socket.LocalEndPoint!).Port;
+
+    public static async Task<byte[]> ReceiveAsync(Socket socket, int seconds = 5)
+    {
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(seconds));
+        var buffer = new byte[2048];
+        var received = await socket.ReceiveFromAsync(buffer, SocketFlags.None, new IPEndPoint(IPAddress.Any, 0), timeout.Token);
+        return buffer[..received.ReceivedBytes];
+    }
+
+    public static async Task WaitUntilAsync(Func<bool> condition, int seconds = 10)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(seconds);
+        while (!condition())
+        {
+            if (DateTime.UtcNow > deadline) throw new TimeoutException("The condition did not become true.");
+            await Task.Delay(50);
+        }
+    }
+}
+
+public class AgentTests
+{
+    [Fact]
+    public async Task RelayCarriesKeysAndDatagramsBothWays()
+    {
+        await using var relay = new RelayStub();
+        using var clientWg = TestPairs.WireGuardSocket();
+        using var exitWg = TestPairs.WireGuardSocket();
+        var pairId = Guid.NewGuid();
+        var clientOptions = TestPairs.Options("client", pairId, relay.Port, TestPairs.PortOf(clientWg));
+        var exitOptions = TestPairs.Options("exit", pairId, relay.Port, TestPairs.PortOf(exitWg));
+        relay.AddPair(clientOptions, exitOptions);
+        using var stop = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+        await using var client = await OpaqueRelayClient.CreateAsync(clientOptions, _ => { });
+        await using var exit = await OpaqueRelayClient.CreateAsync(exitOptions, _ => { });
+        var runs = new[] { client.RunAsync(stop.Token), exit.RunAsync(stop.Token) };
+        await client.WaitForAcknowledgementAsync(stop.Token);
+        await exit.WaitForAcknowledgementAsync(stop.Token);
+
+        var clientKey = RandomNumberGenerator.GetBytes(32);
+        var exitKey = RandomNumberGenerator.GetBytes(32);
+        var exchanged = await Task.WhenAll(
+            client.ExchangePeerPublicKeyAsync(clientKey, stop.Token),
+            exit.ExchangePeerPublicKeyAsync(exitKey, stop.Token));
+        Assert.Equal(exitKey, exchanged[0]);
+        Assert.Equal(clientKey, exchanged[1]);
+
+        await clientWg.SendToAsync("up"u8.ToArray(), SocketFlags.None, new IPEndPoint(IPAddress.Loopback, clientOptions.LocalShimPort));
+        Assert.Equal("up"u8.ToArray(), await TestPairs.ReceiveAsync(exitWg));
+        await exitWg.SendToAsync("down"u8.ToArray(), SocketFlags.None, new IPEndPoint(IPAddress.Loopback, exitOptions.LocalShimPort));
+        Assert.Equal("down"u8.ToArray(), await TestPairs.ReceiveAsync(clientWg));
+        Assert.True(client.ForwardedPackets >= 2);
+
+        stop.Cancel();
+        await Task.WhenAll(runs);
+    }
+
+    [Fact]
+    public async Task RelayFramesWithWrongKeyOrReplayedSequenceAreDropped()
+    {
+        using var fakeRelay = TestPairs.WireGuardSocket();
+        using var clientWg = TestPairs.WireGuardSocket();
+        var options = TestPairs.Options("client", Guid.NewGuid(), TestPairs.PortOf(fakeRelay), TestPairs.PortOf(clientWg));
+        using var stop = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+        await using var client = await OpaqueRelayClient.CreateAsync(options, _ => { });
+        var run = client.RunAsync(stop.Token);
+        var buffer = new byte[2048];
+        var register = await fakeRelay.ReceiveFromAsync(buffer, SocketFlags.None, new IPEndPoint(IPAddress.Any, 0), stop.Token);
+        Assert.True(RelayFrameCodec.TryDecode(buffer.AsSpan(0, register.ReceivedBytes), options.ParsedUplinkKey, out var hello));
+        Assert.Equal(RelayFrameType.Register, hello.Header.Type);
+        var agent = register.RemoteEndPoint;
+
+        byte[] Frame(RelayFrameType type, EndpointRole role, ulong sequence, byte[] payload, byte[] key)
+        {
+            var frame = new byte[RelayFrameCodec.HeaderSize + payload.Length + RelayFrameCodec.AuthenticationTagSize];
+            Assert.True(RelayFrameCodec.TryEncode(type, role, options.PairId, 5, sequence, payload, key, frame, out _));
+            return frame;
+        }
+
+        await fakeRelay.SendToAsync(Frame(RelayFrameType.RegisterAck, EndpointRole.Relay, 1, [], RandomNumberGenerator.GetBytes(32)), SocketFlags.None, agent);
+        await TestPairs.WaitUntilAsync(() => client.DroppedPackets == 1);
+        Assert.Equal(TimeSpan.MaxValue, client.TimeSinceLastAcknowledgement);
+
+        await fakeRelay.SendToAsync(Frame(RelayFrameType.RegisterAck, EndpointRole.Relay, 2, [], options.ParsedDownlinkKey), SocketFlags.None, agent);
+        await client.WaitForAcknowledgementAsync(stop.Token);
+
+        var data = Frame(RelayFrameType.Data, EndpointRole.Exit, 3, "payload"u8.ToArray(), options.ParsedDownlinkKey);
+        await fakeRelay.SendToAsync(data, SocketFlags.None, agent);
+        Assert.Equal("payload"u8.ToArray(), await TestPairs.ReceiveAsync(clientWg));
+        await fakeRelay.SendToAsync(data, SocketFlags.None, agent);
+        await TestPairs.WaitUntilAsync(() => client.DroppedPackets == 2);
+
+        await fakeRelay.SendToAsync(Frame(RelayFrameType.Error, EndpointRole.Relay, 4, "pair-revoked"u8.ToArray(), options.ParsedDownlinkKey), SocketFlags.None, agent);
+        var revoked = await Assert.ThrowsAsync<IOException>(() => run);
+        Assert.Contains("revoked", revoked.Message);
+    }
+
+    [Fact]
+    public async Task DirectPathBecomesActiveAndCarriesData()
+    {
+        await using var relay = new RelayStub();
+        using var clientWg = TestPairs.WireGuardSocket();
+        using var exitWg = TestPairs.WireGuardSocket();
+        var pairId = Guid.NewGuid();
+        var clientOptions = TestPairs.Options("client", pairId, relay.Port, TestPairs.PortOf(clientWg), direct: true);
+        var exitOptions = TestPairs.Options("exit", pairId, relay.Port, TestPairs.PortOf(exitWg), direct: true);
+        relay.AddPair(clientOptions, exitOptions);
+        using var stop = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+        await using var client = await OpaqueRelayClient.CreateAsync(clientOptions, _ => { });
+        await using var exit = await OpaqueRelayClient.CreateAsync(exitOptions, _ => { });
+        var runs = new[] { client.RunAsync(stop.Token), exit.RunAsync(stop.Token) };
+
+        await TestPairs.WaitUntilAsync(() => client.DirectPathActive && exit.DirectPathActive);
+        Assert.Equal("active", client.DirectPathStatus);
+        Assert.Equal("unavailable", client.DirectPortMappingStatus);
+        for (var attempt = 0; attempt < 20 && client.DirectForwardedPackets == 0; attempt++)
+        {
+            await clientWg.SendToAsync(Encoding.ASCII.GetBytes("direct"), SocketFlags.None, new IPEndPoint(IPAddress.Loopback, clientOptions.LocalShimPort));
+            Assert.Equal("direct"u8.ToArray(), await TestPairs.ReceiveAsync(exitWg));
+        }
+        Assert.True(client.DirectForwardedPackets > 0);
+        Assert.True(client.DirectAuthenticatedControls > 0);
+
+        stop.Cancel();
+        await Task.WhenAll(runs);
+    }
+
+    [Fact]
+    public void AgentOptionsRefuseABadConfiguration()
+    {
+        var good = TestPairs.Options("client", Guid.NewGuid(), 1000, 2000);
+        var json = System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(good, System.Text.Json.JsonSerializerOptions.Web);
+        Assert.Equal(good.PairId, AgentOptions.Parse(json).PairId);
+        AgentOptions[] bad =
+        [
+            new() { Role = "server", PairId = good.PairId, RelayHost = "x", RelayPort = 1, LocalShimPort = 2, WireGuardListenPort = 3, UplinkKey = good.UplinkKey, DownlinkKey = good.DownlinkKey },
+            new() { Role = "exit", PairId = Guid.Empty, RelayHost = "x", RelayPort = 1, LocalShimPort = 2, WireGuardListenPort = 3, UplinkKey = good.UplinkKey, DownlinkKey = good.DownlinkKey },
+            new() { Role = "exit", PairId = good.PairId, RelayHost = "x", RelayPort = 1, LocalShimPort = 2, WireGuardListenPort = 2, UplinkKey = good.UplinkKey, DownlinkKey = good.DownlinkKey },
+            new() { Role = "exit", PairId = good.PairId, RelayHost = "x", RelayPort = 0, LocalShimPort = 2, WireGuardListenPort = 3, UplinkKey = good.UplinkKey, DownlinkKey = good.DownlinkKey },
+            new() { Role = "exit", PairId = good.PairId, RelayHost = "x", RelayPort = 1, LocalShimPort = 2, WireGuardListenPort = 3, UplinkKey = Convert.ToBase64String(new byte[16]), DownlinkKey = good.DownlinkKey },
+            new() { Role = "exit", PairId = good.PairId, RelayHost = "x", RelayPort = 1, LocalShimPort = 2, WireGuardListenPort = 3, UplinkKey = good.UplinkKey, DownlinkKey = good.UplinkKey },
+        ];
+        foreach (var options in bad)
+            Assert.Throws<InvalidDataException>(() => AgentOptions.Parse(System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(options, System.Text.Json.JsonSerializerOptions.Web)));
+        Assert.Throws<InvalidDataException>(() => AgentOptions.Parse("{\"role\":"u8.ToArray()));
+    }
+
+    [Fact]
+    public async Task LatencyQueueServesTheLatencyLaneFirstWithoutStarvingBulk()
+    {
+        using var queue = new LatencyAwareQueue<string>(3, 3, 2, 1);
+        Assert.True(queue.TryEnqueue("b1", false));
+        Assert.True(queue.TryEnqueue("l1", true));
+        Assert.True(queue.TryEnqueue("l2", true));
+        Assert.True(queue.TryEnqueue("l3", true));
+        Assert.False(queue.TryEnqueue("l4", true));
+        Assert.Equal(4, queue.TakeIntervalPeakCount());
+        var order = new List<string?>();
+        for (var index = 0; index < 4; index++) order.Add(await queue.DequeueAsync(CancellationToken.None));
+        Assert.Equal(["l1", "l2", "b1", "l3"], order);
+        queue.Complete();
+        Assert.False(queue.TryEnqueue("late", true));
+        Assert.Null(await queue.DequeueAsync(CancellationToken.None));
+        Assert.Equal(4, queue.PeakCount);
+    }
+}
