@@ -97,6 +97,11 @@ internal static class Program
                 invocation.ChildArguments,
                 workingDirectory,
                 invocation.Timeout);
+            if (result.TimedOut)
+            {
+                Console.Error.WriteLine("SetupRunner failed: the command timed out and its process tree was ended.");
+                return 70;
+            }
             return result.ExitCode;
         }
         finally
