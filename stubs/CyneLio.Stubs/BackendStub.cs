@@ -1,6 +1,7 @@
 // STAND-IN: the CyneLio HTTPS back end is not in this repository. This loopback-only replacement makes a
 // self-signed certificate at start (its SHA-256 pin goes into the bootstrap files it writes) and serves
-// the update channel: a compact ES256 JWS manifest signed with a stand-in key, and the installer it names.
+// the update channel (a compact ES256 JWS manifest signed with a stand-in key, and the installer it names),
+// game-account sign-in (/v1/auth), the customer-pair controller (/v1/controller) and host enrollment (/v1/enroll).
 using System.Net;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
@@ -46,6 +47,8 @@ public sealed partial class BackendStub : IAsyncDisposable
         var app = builder.Build();
         var stub = new BackendStub(app, certificate, signingKey ?? ECDsa.Create(ECCurve.NamedCurves.nistP256)) { Relay = relay };
         stub.MapUpdateChannel();
+        stub.MapAccounts();
+        stub.MapController();
         await app.StartAsync();
         var address = app.Urls.First();
         stub.BaseUri = new Uri(address.Replace("[::]", "127.0.0.1").TrimEnd('/') + "/");

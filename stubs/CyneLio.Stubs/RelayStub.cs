@@ -47,6 +47,11 @@ public sealed class RelayStub : IAsyncDisposable
             if (_pairs.TryGetValue(pairId, out var pair)) pair.Revoked = true;
     }
 
+    public long RelayedBytes(Guid pairId)
+    {
+        lock (_pairs) return _pairs.TryGetValue(pairId, out var pair) ? pair.RelayedBytes : 0;
+    }
+
     private async Task ReceiveLoopAsync(CancellationToken cancellationToken)
     {
         var buffer = new byte[RelayFrameCodec.MaximumFrameSize + 1];
@@ -98,6 +103,7 @@ public sealed class RelayStub : IAsyncDisposable
                     sends.Add((Encode(pair, self, RelayFrameType.RegisterAck, EndpointRole.Relay, []), remote));
                     break;
                 case RelayFrameType.Data or RelayFrameType.PeerPublicKey when peer.Endpoint is not null:
+                    pair.RelayedBytes += payload.Length;
                     sends.Add((Encode(pair, peer, header.Type, header.Role, payload), peer.Endpoint));
                     break;
                 case RelayFrameType.DirectPathCapability:
@@ -172,6 +178,7 @@ public sealed class RelayStub : IAsyncDisposable
         public Side Client { get; } = client;
         public Side Exit { get; } = exit;
         public bool Revoked { get; set; }
+        public long RelayedBytes { get; set; }
         public Guid SessionId { get; set; }
         public byte[] SessionKey { get; } = new byte[32];
     }

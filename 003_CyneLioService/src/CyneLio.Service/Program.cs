@@ -180,6 +180,7 @@ internal static class Program {
         Console.Error.WriteLine("  CyneLio.Service enroll-and-protect-host-code-file <bootstrap.json> <code.txt> <protected-output.bin>");
         Console.Error.WriteLine("  CyneLio.Service protect-controller <plain.json> <protected.bin>");
         Console.Error.WriteLine("  CyneLio.Service create-customer-code <controller.bin> <protected-agent.bin> <result.json> <access-token-file>");
+        Console.Error.WriteLine("  CyneLio.Service reissue-customer-code <controller.bin> <pair-id> <result.json> <access-token-file>");
         Console.Error.WriteLine("  CyneLio.Service revoke-customer-pair <controller.bin> <pair-id> <access-token-file>");
         Console.Error.WriteLine("  CyneLio.Service protect-config <plain.json> <protected.bin>");
         Console.Error.WriteLine("  CyneLio.Service migrate-relay-host <protected-agent.bin> <relay-host>");
@@ -363,7 +364,7 @@ internal static class Program {
         }
     }
 
-    private static void WriteAtomic(string path, ReadOnlySpan<byte> contents) {
+    internal static void WriteAtomic(string path, ReadOnlySpan<byte> contents) {
         var fullPath = Path.GetFullPath(path);
         var directory = Path.GetDirectoryName(fullPath)
                         ?? throw new InvalidOperationException("Output path has no parent directory.");

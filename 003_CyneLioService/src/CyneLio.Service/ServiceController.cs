@@ -123,13 +123,13 @@ static class TransportTelemetryMonitor
                 client.DroppedPackets,
                 client.QueueDroppedPackets);
             report(new TransportTelemetry(
-                Mbps: mbps,
+                ThroughputMbps: mbps,
                 ForwardedPackets: client.ForwardedPackets,
                 DroppedPackets: client.DroppedPackets,
                 QueueDroppedPackets: client.QueueDroppedPackets,
-                QueueDepth: queueDepth,
-                PeakQueueDepth: client.PeakUplinkQueueDepth,
-                SampledAt: DateTimeOffset.UtcNow)
+                UplinkQueueDepth: queueDepth,
+                PeakUplinkQueueDepth: client.PeakUplinkQueueDepth,
+                CheckedUtc: DateTimeOffset.UtcNow)
             {
                 DirectPathActive = client.DirectPathActive,
                 DirectPathStatus = client.DirectPathStatus,
