@@ -112,8 +112,9 @@ public sealed partial class BackendStub : IAsyncDisposable
 
     private static X509Certificate2 CreateCertificate()
     {
-        using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        var request = new CertificateRequest("CN=CyneLio stand-in", key, HashAlgorithmName.SHA256);
+        // RSA, so that Mono's TLS (the tray under Mono) negotiates with it too.
+        using var key = RSA.Create(2048);
+        var request = new CertificateRequest("CN=CyneLio stand-in", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
         var names = new SubjectAlternativeNameBuilder();
         names.AddIpAddress(IPAddress.Loopback);
         names.AddDnsName("localhost");

@@ -38,6 +38,26 @@ internal sealed class TrayModePreferenceStore
         _path = System.IO.Path.GetFullPath(path);
     }
 
+    public TrayModePreferences Load()
+    {
+        try
+        {
+            var preferences = JsonSerializer.Deserialize<TrayModePreferences>(
+                System.IO.File.ReadAllBytes(_path),
+                SerializerOptions);
+            return preferences is { IsValid: true } ? preferences : TrayModePreferences.ConservativeDefault;
+        }
+        catch (Exception exception) when (
+            exception is System.IO.IOException or
+            System.UnauthorizedAccessException or
+            JsonException or
+            NotSupportedException or
+            System.Security.SecurityException)
+        {
+            return TrayModePreferences.ConservativeDefault;
+        }
+    }
+
     public bool TrySave(TrayModePreferences preferences)
     {
         ArgumentNullException.ThrowIfNull(preferences);

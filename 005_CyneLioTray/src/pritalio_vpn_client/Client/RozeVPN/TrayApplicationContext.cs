@@ -68,14 +68,14 @@ internal sealed class TrayApplicationContext : ApplicationContext
         _brandIcon = (Icon)(Icon.ExtractAssociatedIcon(Application.ExecutablePath) ?? SystemIcons.Information).Clone();
         var publicBootstrapPath = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
-            "RozeVPN",
+            "CyneLio",
             "enrollment-bootstrap.json");
         _hostEdition = File.Exists(publicBootstrapPath);
         if (!_hostEdition)
         {
             var bootstrapPath = Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
-                "RozeVPN",
+                "CyneLio",
                 "game-auth-bootstrap.json");
             _authClient = new GameAuthClient(GameAuthBootstrap.Load(bootstrapPath));
             // Boot so an already-installed NotMeter can go back to adapter "Auto" at login
@@ -258,11 +258,11 @@ internal sealed class TrayApplicationContext : ApplicationContext
             PipeDirection.InOut,
             PipeOptions.Asynchronous);
         await pipe.ConnectAsync(timeout.Token).ConfigureAwait(false);
-        using var writer = new StreamWriter(pipe, new System.Text.UTF8Encoding(false), leaveOpen: true)
+        using var writer = new StreamWriter(pipe, new System.Text.UTF8Encoding(false), 1024, leaveOpen: true)
         {
             AutoFlush = true
         };
-        using var reader = new StreamReader(pipe, System.Text.Encoding.UTF8, leaveOpen: true);
+        using var reader = new StreamReader(pipe, System.Text.Encoding.UTF8, true, 1024, leaveOpen: true);
         await writer.WriteLineAsync("status").ConfigureAwait(false);
         var line = await reader.ReadLineAsync(timeout.Token).ConfigureAwait(false) ??
             throw new IOException("The status service closed the pipe.");
@@ -773,7 +773,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(20));
         var token = await _authClient.GetFreshAccessTokenAsync(timeout.Token).ConfigureAwait(true);
         var path = Path.Combine(Path.GetTempPath(),
-            $"RozeVpnAccessToken-{Guid.NewGuid():N}.tmp");
+            $"CyneLioAccessToken-{Guid.NewGuid():N}.tmp");
         await File.WriteAllTextAsync(path, token, new System.Text.UTF8Encoding(false),
             CancellationToken.None).ConfigureAwait(true);
         return path;
@@ -786,14 +786,14 @@ internal sealed class TrayApplicationContext : ApplicationContext
         _controlBusy = true;
         _window.SetControlState(false, false, true);
         var codePath = Path.Combine(Path.GetTempPath(),
-            $"RozeVpnCustomerCode-{Guid.NewGuid():N}.json");
+            $"CyneLioCustomerCode-{Guid.NewGuid():N}.json");
         var accessTokenPath = string.Empty;
         var recoveryRequested = false;
         try
         {
             try
             {
-                await using (var guard = new FileStream(
+                using (var guard = new FileStream(
                     codePath, FileMode.CreateNew, FileAccess.Write, FileShare.None, 1,
                     FileOptions.WriteThrough))
                 {
@@ -931,12 +931,12 @@ internal sealed class TrayApplicationContext : ApplicationContext
         _controlBusy = true;
         _enrollHostItem.Enabled = false;
         _window.SetControlState(false, false, true);
-        var codePath = Path.Combine(Path.GetTempPath(), $"RozeVpnHostCode-{Guid.NewGuid():N}.txt");
+        var codePath = Path.Combine(Path.GetTempPath(), $"CyneLioHostCode-{Guid.NewGuid():N}.txt");
         try
         {
-            await using (var stream = new FileStream(
+            using (var stream = new FileStream(
                 codePath, FileMode.CreateNew, FileAccess.Write, FileShare.None, 128, FileOptions.WriteThrough))
-            await using (var writer = new StreamWriter(stream, new System.Text.UTF8Encoding(false)))
+            using (var writer = new StreamWriter(stream, new System.Text.UTF8Encoding(false)))
             {
                 await writer.WriteAsync(dialog.ConnectionCode).ConfigureAwait(true);
             }
@@ -1168,8 +1168,8 @@ internal sealed class TrayApplicationContext : ApplicationContext
         {
             var helperPath = Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
-                "RozeVPN",
-                "RozeVPN.UpdateBootstrap.exe");
+                "CyneLio",
+                "CyneLio.UpdateBootstrap.exe");
             if (!File.Exists(helperPath) ||
                 (File.GetAttributes(helperPath) & FileAttributes.ReparsePoint) != 0)
             {
@@ -1209,7 +1209,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
     private async Task StartDiagnosticsAsync()
     {
         if (_diagnosticsBusy) return;
-        var qualityScript = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "RozeVPN",
+        var qualityScript = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "CyneLio",
             "Collect-RozeVPNDiagnostics.ps1");
         var desktop = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
         if (string.IsNullOrWhiteSpace(desktop) ||
@@ -1329,7 +1329,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
     private static void StartQualityTest()
     {
         var script = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
-            "RozeVPN", "Measure-RozeVpnGameQuality.ps1");
+            "CyneLio", "Measure-RozeVpnGameQuality.ps1");
         if (!File.Exists(script)) { MessageBox.Show("게임 품질 기록 도구가 설치되지 않았습니다.", "Roze VPN"); return; }
         Process.Start(new ProcessStartInfo("powershell.exe")
         {
