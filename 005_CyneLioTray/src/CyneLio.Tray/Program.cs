@@ -30,7 +30,7 @@ internal static class Program
 
         string user;
         using (var identity = WindowsIdentity.GetCurrent())
-            user = identity.User?.Value ?? identity.Name.Replace('\\', '_');
+            user = identity.Name.Replace('\\', '_');
         using var activation = new EventWaitHandle(false, EventResetMode.AutoReset, @"Local\CyneLio.Tray." + user, out var createdNew);
         if (!createdNew)
         {
