@@ -93,7 +93,7 @@ public class AgentTests
         Assert.Equal("up"u8.ToArray(), await TestPairs.ReceiveAsync(exitWg));
         await exitWg.SendToAsync("down"u8.ToArray(), SocketFlags.None, new IPEndPoint(IPAddress.Loopback, exitOptions.LocalShimPort));
         Assert.Equal("down"u8.ToArray(), await TestPairs.ReceiveAsync(clientWg));
-        Assert.True(client.ForwardedPackets >= 2);
+        await TestPairs.WaitUntilAsync(() => client.ForwardedPackets >= 2);
 
         stop.Cancel();
         await Task.WhenAll(runs);
