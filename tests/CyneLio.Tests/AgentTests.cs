@@ -62,41 +62,70 @@ internal static class TestPairs
     }
 }
 
+/// <summary>A client and an exit relay client running through a relay stand-in, with sockets standing where WireGuard listens.</summary>
+internal sealed class RunningPair : IAsyncDisposable
+{
+    private readonly CancellationTokenSource _stop = new(TimeSpan.FromSeconds(30));
+    private Task[] _runs = [];
+
+    public RelayStub Relay { get; } = new();
+    public Socket ClientWg { get; } = TestPairs.WireGuardSocket();
+    public Socket ExitWg { get; } = TestPairs.WireGuardSocket();
+    public AgentOptions ClientOptions { get; private set; } = null!;
+    public AgentOptions ExitOptions { get; private set; } = null!;
+    public OpaqueRelayClient Client { get; private set; } = null!;
+    public OpaqueRelayClient Exit { get; private set; } = null!;
+    public CancellationToken Token => _stop.Token;
+
+    public static async Task<RunningPair> StartAsync(bool direct = false)
+    {
+        var pair = new RunningPair();
+        var pairId = Guid.NewGuid();
+        pair.ClientOptions = TestPairs.Options("client", pairId, pair.Relay.Port, TestPairs.PortOf(pair.ClientWg), direct);
+        pair.ExitOptions = TestPairs.Options("exit", pairId, pair.Relay.Port, TestPairs.PortOf(pair.ExitWg), direct);
+        pair.Relay.AddPair(pair.ClientOptions, pair.ExitOptions);
+        pair.Client = await OpaqueRelayClient.CreateAsync(pair.ClientOptions, _ => { });
+        pair.Exit = await OpaqueRelayClient.CreateAsync(pair.ExitOptions, _ => { });
+        pair._runs = [pair.Client.RunAsync(pair.Token), pair.Exit.RunAsync(pair.Token)];
+        return pair;
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        _stop.Cancel();
+        await Task.WhenAll(_runs);
+        await Client.DisposeAsync();
+        await Exit.DisposeAsync();
+        ClientWg.Dispose();
+        ExitWg.Dispose();
+        await Relay.DisposeAsync();
+        _stop.Dispose();
+    }
+}
+
 public class AgentTests
 {
     [Fact]
     public async Task RelayCarriesKeysAndDatagramsBothWays()
     {
-        await using var relay = new RelayStub();
-        using var clientWg = TestPairs.WireGuardSocket();
-        using var exitWg = TestPairs.WireGuardSocket();
-        var pairId = Guid.NewGuid();
-        var clientOptions = TestPairs.Options("client", pairId, relay.Port, TestPairs.PortOf(clientWg));
-        var exitOptions = TestPairs.Options("exit", pairId, relay.Port, TestPairs.PortOf(exitWg));
-        relay.AddPair(clientOptions, exitOptions);
-        using var stop = new CancellationTokenSource(TimeSpan.FromSeconds(30));
-        await using var client = await OpaqueRelayClient.CreateAsync(clientOptions, _ => { });
-        await using var exit = await OpaqueRelayClient.CreateAsync(exitOptions, _ => { });
-        var runs = new[] { client.RunAsync(stop.Token), exit.RunAsync(stop.Token) };
-        await client.WaitForAcknowledgementAsync(stop.Token);
-        await exit.WaitForAcknowledgementAsync(stop.Token);
+        await using var pair = await RunningPair.StartAsync();
+        var (client, exit) = (pair.Client, pair.Exit);
+        await client.WaitForAcknowledgementAsync(pair.Token);
+        await exit.WaitForAcknowledgementAsync(pair.Token);
 
         var clientKey = RandomNumberGenerator.GetBytes(32);
         var exitKey = RandomNumberGenerator.GetBytes(32);
         var exchanged = await Task.WhenAll(
-            client.ExchangePeerPublicKeyAsync(clientKey, stop.Token),
-            exit.ExchangePeerPublicKeyAsync(exitKey, stop.Token));
+            client.ExchangePeerPublicKeyAsync(clientKey, pair.Token),
+            exit.ExchangePeerPublicKeyAsync(exitKey, pair.Token));
         Assert.Equal(exitKey, exchanged[0]);
         Assert.Equal(clientKey, exchanged[1]);
 
-        await clientWg.SendToAsync("up"u8.ToArray(), SocketFlags.None, new IPEndPoint(IPAddress.Loopback, clientOptions.LocalShimPort));
-        Assert.Equal("up"u8.ToArray(), await TestPairs.ReceiveAsync(exitWg));
-        await exitWg.SendToAsync("down"u8.ToArray(), SocketFlags.None, new IPEndPoint(IPAddress.Loopback, exitOptions.LocalShimPort));
-        Assert.Equal("down"u8.ToArray(), await TestPairs.ReceiveAsync(clientWg));
+        await pair.ClientWg.SendToAsync("up"u8.ToArray(), SocketFlags.None, new IPEndPoint(IPAddress.Loopback, pair.ClientOptions.LocalShimPort));
+        Assert.Equal("up"u8.ToArray(), await TestPairs.ReceiveAsync(pair.ExitWg));
+        await pair.ExitWg.SendToAsync("down"u8.ToArray(), SocketFlags.None, new IPEndPoint(IPAddress.Loopback, pair.ExitOptions.LocalShimPort));
+        Assert.Equal("down"u8.ToArray(), await TestPairs.ReceiveAsync(pair.ClientWg));
         await TestPairs.WaitUntilAsync(() => client.ForwardedPackets >= 2);
-
-        stop.Cancel();
-        await Task.WhenAll(runs);
     }
 
     [Fact]
@@ -142,31 +171,18 @@ public class AgentTests
     [Fact]
     public async Task DirectPathBecomesActiveAndCarriesData()
     {
-        await using var relay = new RelayStub();
-        using var clientWg = TestPairs.WireGuardSocket();
-        using var exitWg = TestPairs.WireGuardSocket();
-        var pairId = Guid.NewGuid();
-        var clientOptions = TestPairs.Options("client", pairId, relay.Port, TestPairs.PortOf(clientWg), direct: true);
-        var exitOptions = TestPairs.Options("exit", pairId, relay.Port, TestPairs.PortOf(exitWg), direct: true);
-        relay.AddPair(clientOptions, exitOptions);
-        using var stop = new CancellationTokenSource(TimeSpan.FromSeconds(30));
-        await using var client = await OpaqueRelayClient.CreateAsync(clientOptions, _ => { });
-        await using var exit = await OpaqueRelayClient.CreateAsync(exitOptions, _ => { });
-        var runs = new[] { client.RunAsync(stop.Token), exit.RunAsync(stop.Token) };
-
-        await TestPairs.WaitUntilAsync(() => client.DirectPathActive && exit.DirectPathActive);
+        await using var pair = await RunningPair.StartAsync(direct: true);
+        var client = pair.Client;
+        await TestPairs.WaitUntilAsync(() => client.DirectPathActive && pair.Exit.DirectPathActive);
         Assert.Equal("active", client.DirectPathStatus);
         Assert.Equal("unavailable", client.DirectPortMappingStatus);
         for (var attempt = 0; attempt < 20 && client.DirectForwardedPackets == 0; attempt++)
         {
-            await clientWg.SendToAsync(Encoding.ASCII.GetBytes("direct"), SocketFlags.None, new IPEndPoint(IPAddress.Loopback, clientOptions.LocalShimPort));
-            Assert.Equal("direct"u8.ToArray(), await TestPairs.ReceiveAsync(exitWg));
+            await pair.ClientWg.SendToAsync(Encoding.ASCII.GetBytes("direct"), SocketFlags.None, new IPEndPoint(IPAddress.Loopback, pair.ClientOptions.LocalShimPort));
+            Assert.Equal("direct"u8.ToArray(), await TestPairs.ReceiveAsync(pair.ExitWg));
         }
         Assert.True(client.DirectForwardedPackets > 0);
         Assert.True(client.DirectAuthenticatedControls > 0);
-
-        stop.Cancel();
-        await Task.WhenAll(runs);
     }
 
     [Fact]

@@ -133,21 +133,13 @@ public class ServiceTests
     [Fact]
     public async Task MonitorReportsTheRelayClientsCountersIntoTheStatusThePipeAnswers()
     {
-        await using var relay = new RelayStub();
-        using var clientWg = TestPairs.WireGuardSocket();
-        using var exitWg = TestPairs.WireGuardSocket();
-        var pairId = Guid.NewGuid();
-        var clientOptions = TestPairs.Options("client", pairId, relay.Port, TestPairs.PortOf(clientWg));
-        var exitOptions = TestPairs.Options("exit", pairId, relay.Port, TestPairs.PortOf(exitWg));
-        relay.AddPair(clientOptions, exitOptions);
-        using var stop = new CancellationTokenSource(TimeSpan.FromSeconds(30));
-        await using var client = await OpaqueRelayClient.CreateAsync(clientOptions, _ => { });
-        await using var exit = await OpaqueRelayClient.CreateAsync(exitOptions, _ => { });
-        var runs = new[] { client.RunAsync(stop.Token), exit.RunAsync(stop.Token) };
-        await client.WaitForAcknowledgementAsync(stop.Token);
-        await exit.WaitForAcknowledgementAsync(stop.Token);
-        await exitWg.SendToAsync(new byte[1000], SocketFlags.None, new IPEndPoint(IPAddress.Loopback, exitOptions.LocalShimPort));
-        await TestPairs.ReceiveAsync(clientWg);
+        await using var pair = await RunningPair.StartAsync();
+        var client = pair.Client;
+        await client.WaitForAcknowledgementAsync(pair.Token);
+        await pair.Exit.WaitForAcknowledgementAsync(pair.Token);
+        await pair.ExitWg.SendToAsync(new byte[1000], SocketFlags.None, new IPEndPoint(IPAddress.Loopback, pair.ExitOptions.LocalShimPort));
+        await TestPairs.ReceiveAsync(pair.ClientWg);
+        using var stop = new CancellationTokenSource();
 
         var state = new ServiceStatusState();
         state.SetContext("client", ClientFailoverMode.LeakProtection, ClientTrafficMode.WholeDevice);
@@ -175,7 +167,6 @@ public class ServiceTests
 
         stop.Cancel();
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => monitor);
-        await Task.WhenAll(runs);
     }
 
     [Fact]
