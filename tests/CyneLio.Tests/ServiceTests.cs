@@ -182,6 +182,7 @@ public class ServiceTests
         using var identity = new WireGuardIdentity(new byte[32], new byte[32]);
         var standby = WireGuardController.BuildConfiguration(identity, EndpointRole.Client, 51822, null, null, []);
         Assert.Contains("Table = off", standby);
+        Assert.Contains("MTU = 1360", standby);
         Assert.DoesNotContain("[Peer]", standby);
         var exit = WireGuardController.BuildConfiguration(identity, EndpointRole.Exit, 51832, new byte[32], new IPEndPoint(IPAddress.Loopback, 51831), ["0.0.0.0/0"]);
         Assert.Contains("Endpoint = 127.0.0.1:51831", exit);
