@@ -11,7 +11,6 @@ namespace CyneLio.Stubs;
 public sealed partial class BackendStub
 {
     public const string CredentialHeader = "X-CyneLio-Controller-Credential";
-    private static readonly TimeSpan AccessLifetime = TimeSpan.FromMinutes(15);
     private static readonly TimeSpan CodeLifetime = TimeSpan.FromMinutes(10);
     private readonly object _gate = new();
     private readonly Dictionary<string, Account> _accounts = new(StringComparer.OrdinalIgnoreCase);
@@ -21,6 +20,9 @@ public sealed partial class BackendStub
 
     /// <summary>The credential a controller machine presents (controller.json).</summary>
     public string ControllerCredential { get; } = Token();
+
+    /// <summary>How long an access token lasts; the client refreshes one that has less than a minute left.</summary>
+    public TimeSpan AccessLifetime { get; set; } = TimeSpan.FromMinutes(15);
 
     /// <summary>Hosts older than this are told to update before enrolling.</summary>
     public Version MinimumHostVersion { get; set; } = new(1, 0, 0);

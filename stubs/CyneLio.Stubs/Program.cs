@@ -5,6 +5,7 @@
 //   --pair client.json exit.json   a pair the relay knows from the two agents' plain configurations (repeatable)
 //   --admin NAME PASSWORD | --user NAME PASSWORD    game accounts (repeatable)
 //   --update EDITION VERSION SEQUENCE INSTALLER     offer INSTALLER as EDITION (client|host) VERSION
+using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text.Json;
 using CyneLio.Stubs;
@@ -54,8 +55,9 @@ Console.WriteLine($"relay stand-in on 127.0.0.1:{relay.Port} with {pairs.Count} 
 Console.WriteLine($"HTTPS stand-in on {backend.BaseUri} (certificate SHA-256 {backend.CertificateSha256})");
 Console.WriteLine($"bootstrap files in {Path.GetFullPath(data)}");
 Console.WriteLine($"update channel build settings: -p:CyneLioUpdateChannel={backend.BaseUri.ToString().TrimEnd('/')} -p:CyneLioUpdatePublicKey={backend.SigningKeySpki}");
-Console.WriteLine("Ctrl+C stops");
+Console.WriteLine("Ctrl+C or SIGTERM stops");
 var stop = new TaskCompletionSource();
 Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop.TrySetResult(); };
+using var terminated = PosixSignalRegistration.Create(PosixSignal.SIGTERM, signal => { signal.Cancel = true; stop.TrySetResult(); });
 await stop.Task;
 return 0;

@@ -48,6 +48,29 @@ public class GameAuthTests
     }
 
     [Fact]
+    public async Task ARefusedRefreshDuringValidationEndsTheSessionOrReportsTheDisabledAccount()
+    {
+        await using var stub = await BackendStub.StartAsync();
+        stub.AccessLifetime = TimeSpan.FromSeconds(30);
+        stub.AddAccount("player", "password1", isAdministrator: false);
+        stub.AddAccount("friend", "password2", isAdministrator: false);
+        var directory = Directory.CreateTempSubdirectory().FullName;
+        using var player = Client(stub, Path.Combine(directory, "player.dpapi"));
+        await player.LoginAsync("player", "password1", CancellationToken.None);
+        using (var elsewhere = Client(stub, Path.Combine(directory, "player.dpapi")))
+        {
+            Assert.True(await elsewhere.RestoreSessionAsync(CancellationToken.None));
+            await elsewhere.LogoutAsync(CancellationToken.None);
+        }
+        Assert.False(await player.ValidateCurrentAccountAsync(CancellationToken.None));
+
+        using var friend = Client(stub, Path.Combine(directory, "friend.dpapi"));
+        await friend.LoginAsync("friend", "password2", CancellationToken.None);
+        stub.DisableAccount("friend");
+        await Assert.ThrowsAsync<GameAccountInvalidException>(() => friend.ValidateCurrentAccountAsync(CancellationToken.None));
+    }
+
+    [Fact]
     public async Task OnlyAnAdministratorCreatesListsAndDisablesAccounts()
     {
         await using var stub = await BackendStub.StartAsync();

@@ -30,7 +30,7 @@ internal sealed record GameAuthBootstrap(Uri AuthenticationUrl, string Certifica
 }
 
 /// <summary>The administrator disabled or deleted the signed-in game account.</summary>
-internal sealed class GameAccountInvalidException(string message) : Exception(message);
+internal sealed class GameAccountInvalidException(string message) : InvalidOperationException(message);
 
 internal sealed record GameAccountSummary(string Username, bool IsAdministrator, bool Disabled, long RelayBytes);
 
@@ -141,10 +141,21 @@ internal sealed class GameAuthClient : IDisposable
     public async Task<bool> ValidateCurrentAccountAsync(CancellationToken cancellationToken)
     {
         if (_session is null) return false;
-        using var response = await SendAuthorizedAsync(HttpMethod.Get, "session", null, cancellationToken).ConfigureAwait(false);
-        if (response.StatusCode == HttpStatusCode.Forbidden)
-            throw new GameAccountInvalidException("The game account was disabled or deleted.");
-        return response.IsSuccessStatusCode;
+        HttpResponseMessage response;
+        try
+        {
+            response = await SendAuthorizedAsync(HttpMethod.Get, "session", null, cancellationToken).ConfigureAwait(false);
+        }
+        catch (InvalidOperationException refused) when (_session is null && refused is not GameAccountInvalidException)
+        {
+            return false; // the server refused to refresh the session: it has ended
+        }
+        using (response)
+        {
+            if (response.StatusCode == HttpStatusCode.Forbidden)
+                throw new GameAccountInvalidException("The game account was disabled or deleted.");
+            return response.IsSuccessStatusCode;
+        }
     }
 
     public async Task<string> GetFreshAccessTokenAsync(CancellationToken cancellationToken)
@@ -195,6 +206,8 @@ internal sealed class GameAuthClient : IDisposable
         if (response.StatusCode is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden)
         {
             await InvalidateSessionAsync().ConfigureAwait(false);
+            if (response.StatusCode == HttpStatusCode.Forbidden)
+                throw new GameAccountInvalidException("The game account was disabled or deleted.");
             throw new InvalidOperationException("로그인이 만료되었습니다. 다시 로그인해 주세요.");
         }
         await StoreAsync(response).ConfigureAwait(false);
