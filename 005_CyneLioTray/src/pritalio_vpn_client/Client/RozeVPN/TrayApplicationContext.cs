@@ -643,11 +643,22 @@ internal sealed class TrayApplicationContext : ApplicationContext
         if (_hostEdition || _authClient is null || !_authenticated || !_authClient.IsAdministrator) return;
         using var dialog = new CreateGameAccountDialog();
         if (dialog.ShowDialog(_window) != DialogResult.OK) return;
-        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(35));
-        var username = await _authClient.CreateAccountAsync(
-            dialog.Username, dialog.Password, timeout.Token).ConfigureAwait(true);
-        MessageBox.Show(username + " 계정을 만들었습니다.", "Roze VPN Client",
-            MessageBoxButtons.OK, MessageBoxIcon.Information);
+        try
+        {
+            using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(35));
+            var username = await _authClient.CreateAccountAsync(
+                dialog.Username, dialog.Password, timeout.Token).ConfigureAwait(true);
+            MessageBox.Show(username + " 계정을 만들었습니다.", "Roze VPN Client",
+                MessageBoxButtons.OK, MessageBoxIcon.Information);
+        }
+        catch (Exception exception) when (exception is HttpRequestException or TaskCanceledException
+                            or InvalidOperationException or InvalidDataException or JsonException)
+        {
+            MessageBox.Show(exception is HttpRequestException or TaskCanceledException
+                    ? "계정 서버에 연결할 수 없습니다. 인터넷 연결을 확인해 주세요."
+                    : exception.Message,
+                "Roze VPN Client", MessageBoxButtons.OK, MessageBoxIcon.Error);
+        }
     }
 
     private Task ShowAccountManagementAsync()
