@@ -45,7 +45,7 @@ public static class DirectPathControlCodec
             return false;
         BinaryPrimitives.WriteUInt64BigEndian(datagram.Slice(40, 8), epoch);
         BinaryPrimitives.WriteUInt64BigEndian(datagram.Slice(48, 8), sequence);
-        Span<byte> tag = stackalloc byte[32];
+        Span<byte> tag = stackalloc byte[HMACSHA256.HashSizeInBytes];
         HMACSHA256.HashData(authenticationKey, datagram[..HeaderSize], tag);
         tag[..AuthenticationTagSize].CopyTo(datagram[HeaderSize..]);
         CryptographicOperations.ZeroMemory(tag);
@@ -72,7 +72,7 @@ public static class DirectPathControlCodec
         if (!IsKnown(type) || !IsEndpoint(role) || pairId == Guid.Empty ||
             sessionId == Guid.Empty || epoch == 0 || sequence == 0)
             return false;
-        Span<byte> tag = stackalloc byte[32];
+        Span<byte> tag = stackalloc byte[HMACSHA256.HashSizeInBytes];
         HMACSHA256.HashData(authenticationKey, datagram[..HeaderSize], tag);
         var valid = CryptographicOperations.FixedTimeEquals(tag[..AuthenticationTagSize], datagram[HeaderSize..]);
         CryptographicOperations.ZeroMemory(tag);

@@ -52,7 +52,7 @@ public static class DirectPathDiagnosticControlCodec
         BinaryPrimitives.WriteUInt64BigEndian(datagram.Slice(64, 8), sequence);
         BinaryPrimitives.WriteUInt64BigEndian(datagram.Slice(72, 8), value1);
         BinaryPrimitives.WriteUInt64BigEndian(datagram.Slice(80, 8), value2);
-        Span<byte> tag = stackalloc byte[32];
+        Span<byte> tag = stackalloc byte[HMACSHA256.HashSizeInBytes];
         try
         {
             HMACSHA256.HashData(authenticationKey, datagram[..HeaderSize], tag);
@@ -89,7 +89,7 @@ public static class DirectPathDiagnosticControlCodec
         if (!IsKnown(type) || !IsEndpoint(role) || pairId == Guid.Empty ||
             sessionId == Guid.Empty || runId == Guid.Empty || epoch == 0 || sequence == 0)
             return false;
-        Span<byte> tag = stackalloc byte[32];
+        Span<byte> tag = stackalloc byte[HMACSHA256.HashSizeInBytes];
         try
         {
             HMACSHA256.HashData(authenticationKey, datagram[..HeaderSize], tag);

@@ -47,7 +47,7 @@ public static class RelayFrameCodec
         destination[43] = 0;
         payload.CopyTo(destination.Slice(HeaderSize));
         var authenticatedLength = HeaderSize + payload.Length;
-        Span<byte> fullTag = stackalloc byte[MinimumKeySize];
+        Span<byte> fullTag = stackalloc byte[HMACSHA256.HashSizeInBytes];
         HMACSHA256.HashData(
             authenticationKey,
             destination.Slice(0, authenticatedLength),
@@ -89,7 +89,7 @@ public static class RelayFrameCodec
     {
         frame = null!;
         if (!TryAuthenticate(datagram, authenticationKey, out var header)) return false;
-        frame = new RelayFrame(header, datagram.Slice(HeaderSize, (int)header.PayloadLength).ToArray());
+        frame = new RelayFrame(header, datagram.Slice(HeaderSize, header.PayloadLength).ToArray());
         return true;
     }
 
@@ -103,7 +103,7 @@ public static class RelayFrameCodec
             !TryReadRoutingHeader(datagram, out var candidate))
             return false;
         var authenticatedLength = HeaderSize + candidate.PayloadLength;
-        Span<byte> expectedTag = stackalloc byte[MinimumKeySize];
+        Span<byte> expectedTag = stackalloc byte[HMACSHA256.HashSizeInBytes];
         HMACSHA256.HashData(
             authenticationKey,
             datagram.Slice(0, authenticatedLength),

@@ -89,8 +89,8 @@ public sealed class OpaqueRelayClient : IAsyncDisposable {
     public System.Net.IPAddress RelayAddress => _relayEndpoint.Address;
     public TimeSpan TimeSinceLastAcknowledgement {
         get {
-            var ticks = Interlocked.Read(ref _lastAckUnixMilliseconds);
-            return ticks == 0 ? TimeSpan.MaxValue : DateTimeOffset.UtcNow - DateTimeOffset.FromUnixTimeMilliseconds(ticks);
+            var milliseconds = Interlocked.Read(ref _lastAckUnixMilliseconds);
+            return milliseconds == 0 ? TimeSpan.MaxValue : DateTimeOffset.UtcNow - DateTimeOffset.FromUnixTimeMilliseconds(milliseconds);
         }
     }
 
@@ -273,13 +273,13 @@ public sealed class OpaqueRelayClient : IAsyncDisposable {
 
     private async Task ForwardLocalToQueueAsync(LatencyAwareQueue<PooledUplinkDatagram> queue, CancellationToken cancellationToken) {
         EndPoint receiveFrom = new IPEndPoint(IPAddress.Any, 0);
-        var buffer = ArrayPool<byte>.Shared.Rent(RelayFrameCodec.HeaderSize + 1409);
+        var buffer = ArrayPool<byte>.Shared.Rent(RelayFrameCodec.MaximumFrameSize + 1);
         try {
             while (!cancellationToken.IsCancellationRequested) {
                 SocketReceiveFromResult received;
                 try {
                     received = await _localSocket.ReceiveFromAsync(
-                        buffer.AsMemory(RelayFrameCodec.HeaderSize, 1393),
+                        buffer.AsMemory(RelayFrameCodec.HeaderSize, RelayFrameCodec.MaximumPayloadSize + 1),
                         SocketFlags.None,
                         receiveFrom,
                         cancellationToken).ConfigureAwait(false);
@@ -318,7 +318,7 @@ public sealed class OpaqueRelayClient : IAsyncDisposable {
                     continue;
                 }
                 buffer = null!;
-                buffer = ArrayPool<byte>.Shared.Rent(RelayFrameCodec.HeaderSize + 1409);
+                buffer = ArrayPool<byte>.Shared.Rent(RelayFrameCodec.MaximumFrameSize + 1);
             }
         } finally {
             if (buffer is not null) ArrayPool<byte>.Shared.Return(buffer);
@@ -474,13 +474,13 @@ public sealed class OpaqueRelayClient : IAsyncDisposable {
         EndPoint receiveFrom = _relayEndpoint.AddressFamily == AddressFamily.InterNetworkV6
             ? new IPEndPoint(IPAddress.IPv6Any, 0)
             : new IPEndPoint(IPAddress.Any, 0);
-        var buffer = ArrayPool<byte>.Shared.Rent(RelayFrameCodec.HeaderSize + RelayFrameCodec.MaximumPayloadSize + RelayFrameCodec.AuthenticationTagSize + 1);
+        var buffer = ArrayPool<byte>.Shared.Rent(RelayFrameCodec.MaximumFrameSize + 1);
         try {
             while (!cancellationToken.IsCancellationRequested) {
                 SocketReceiveFromResult received;
                 try {
                     received = await _relaySocket.ReceiveFromAsync(
-                        buffer.AsMemory(0, RelayFrameCodec.HeaderSize + RelayFrameCodec.MaximumPayloadSize + RelayFrameCodec.AuthenticationTagSize + 1),
+                        buffer.AsMemory(0, RelayFrameCodec.MaximumFrameSize + 1),
                         SocketFlags.None,
                         receiveFrom,
                         cancellationToken).ConfigureAwait(false);
@@ -537,14 +537,14 @@ public sealed class OpaqueRelayClient : IAsyncDisposable {
     }
 
     private async Task HandleRelayDatagramAsync(byte[] buffer, int received, CancellationToken cancellationToken) {
-        if (received > RelayFrameCodec.HeaderSize + RelayFrameCodec.MaximumPayloadSize + RelayFrameCodec.AuthenticationTagSize ||
+        if (received > RelayFrameCodec.MaximumFrameSize ||
             !TryAuthenticateDownlink(buffer.AsSpan(0, received), out var header) ||
             header.PairId != _options.PairId ||
             !_downlinkReplay.TryAccept(header.Epoch, header.Sequence)) {
             Drop();
             return;
         }
-        var payload = buffer.AsMemory(RelayFrameCodec.HeaderSize, checked((int)header.PayloadLength));
+        var payload = buffer.AsMemory(RelayFrameCodec.HeaderSize, header.PayloadLength);
         if (IsAuthorizationRevocation(header, payload.Span))
             throw new IOException("The VPN account or connection authorization was revoked.");
         if (header.Type == RelayFrameType.RegisterAck && header.Role == EndpointRole.Relay && payload.Length == 0) {
