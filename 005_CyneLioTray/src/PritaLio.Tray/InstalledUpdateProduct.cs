@@ -36,8 +36,8 @@ internal static class NotMeterCompatibility
                 return NotMeterCompatibilityResult.Failed;
 
             bool vpnMode = capture["VpnMode"]?.GetValue<bool>() ?? false;
-            bool automaticAuto = capture["NetworkDeviceName"] is null;
-            if (vpnMode && automaticAuto)
+            bool automaticAdapterSelection = capture["NetworkDeviceName"] is null;
+            if (vpnMode && automaticAdapterSelection)
                 return NotMeterCompatibilityResult.AlreadyEnabled;
 
             capture["VpnMode"] = true;

@@ -296,10 +296,10 @@ internal sealed class TrayApplicationContext : ApplicationContext
         _summaryItem.Text = title;
         _notifyIcon.Text = $"{editionBranding} - {title}";
         var isVpnOn = status.Phase != "Offline";
-        var isPritaLio = status.Role?.Equals("exit", StringComparison.OrdinalIgnoreCase) == true;
+        var isExitRole = status.Role?.Equals("exit", StringComparison.OrdinalIgnoreCase) == true;
         if (status.Role is not null)
         {
-            _enrollHostItem.Visible = _hostEdition || isPritaLio;
+            _enrollHostItem.Visible = _hostEdition || isExitRole;
         }
         _enrollHostItem.Enabled = !_controlBusy && _enrollHostItem.Visible;
         var canControl = _hostEdition
@@ -314,7 +314,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
 
     private static void ThrowIfMachineMutationBusy(int exitCode)
     {
-        if (exitCode == 4)
+        if (exitCode == ServiceControlCommand.MachineMutationBusyExitCode)
         {
             throw new InvalidOperationException("Roze VPN is being updated, installed, or repaired. Try this change again after it finishes.");
         }
@@ -344,7 +344,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
                 throw new InvalidOperationException("관리자 권한 제어 프로그램을 시작하지 못했습니다.");
             await process.WaitForExitAsync().ConfigureAwait(true);
             ThrowIfMachineMutationBusy(process.ExitCode);
-            if (process.ExitCode == 3)
+            if (process.ExitCode == ServiceControlCommand.EndpointConfigurationMissingExitCode)
             {
                 throw new InvalidOperationException(_hostEdition
                     ? "연결 코드가 아직 입력되지 않았습니다. 연결 코드를 먼저 입력해 주세요."
@@ -732,8 +732,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
 
     private async Task<bool> StopVpnAfterAccountInvalidationAsync()
     {
-        var wait = DateTimeOffset.UtcNow;
-        var deadline = wait.AddMinutes(2);
+        var deadline = DateTimeOffset.UtcNow.AddMinutes(2);
         while (_controlBusy && DateTimeOffset.UtcNow < deadline)
         {
             await Task.Delay(TimeSpan.FromMilliseconds(200)).ConfigureAwait(true);
@@ -830,7 +829,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
                 ThrowIfMachineMutationBusy(process.ExitCode);
                 if (process.ExitCode != 0 || !File.Exists(codePath))
                 {
-                    if (process.ExitCode == 5)
+                    if (process.ExitCode == ServiceControlCommand.CommandFileInvalidExitCode)
                         throw new InvalidOperationException("임시파일 경로를 확인하지 못했습니다. 프로그램을 종료한 뒤 같은 Windows 계정에서 관리자 권한으로 다시 실행해 주세요.");
                     var fileInfo = File.Exists(codePath) ? new FileInfo(codePath) : null;
                     if (fileInfo is { Length: > 0 and <= 4096 }) // never trust an arbitrary multi-GB file as a result/error message
@@ -964,7 +963,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
                 throw new InvalidOperationException("관리자 권한 연결 프로그램을 시작하지 못했습니다.");
             await process.WaitForExitAsync().ConfigureAwait(true);
             ThrowIfMachineMutationBusy(process.ExitCode);
-            if (process.ExitCode == 42)
+            if (process.ExitCode == ServiceControlCommand.HostUpdateRequiredExitCode)
             {
                 throw new InvalidOperationException(
                     "호스트 프로그램 업데이트가 필요합니다. 최신 버전을 설치한 뒤 연결 코드를 다시 입력해 주세요.\n" +
@@ -1220,7 +1219,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
     private async Task StartDiagnosticsAsync()
     {
         if (_diagnosticsBusy) return;
-        var qualityScript = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "CyneLio",
+        var diagnosticsScript = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "CyneLio",
             "Collect-RozeVPNDiagnostics.ps1");
         var desktop = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
         if (string.IsNullOrWhiteSpace(desktop) ||
@@ -1232,7 +1231,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
             return;
         }
         var output = Path.Combine(desktop, "RozeVPN-Diagnostics.txt");
-        if (!File.Exists(qualityScript))
+        if (!File.Exists(diagnosticsScript))
         {
             MessageBox.Show("진단 도구가 설치되지 않았습니다.", "Roze VPN"); return;
         }
@@ -1260,7 +1259,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
             foreach (var argument in new[]
             {
                 "-NoLogo", "-NoProfile", "-NonInteractive", "-ExecutionPolicy", "Bypass",
-                "-WindowStyle", "Hidden", "-File", qualityScript, "-OutputPath", output,
+                "-WindowStyle", "Hidden", "-File", diagnosticsScript, "-OutputPath", output,
             })
             {
                 startInfo.ArgumentList.Add(argument);
