@@ -19,7 +19,7 @@ internal static class TestPairs
 
     public static string Key() => Convert.ToBase64String(RandomNumberGenerator.GetBytes(32));
 
-    public static AgentOptions Options(string role, Guid pairId, int relayPort, int wireGuardPort, bool direct = false) => new()
+    public static AgentOptions Options(string role, Guid pairId, int relayPort, int wireGuardPort, bool direct = false, int directListenPort = 0) => new()
     {
         Role = role,
         PairId = pairId,
@@ -30,6 +30,7 @@ internal static class TestPairs
         KeepAliveSeconds = 1,
         DataWorkerCount = 1,
         EnableDirectPath = direct,
+        DirectListenPort = directListenPort,
         UplinkKey = Key(),
         DownlinkKey = Key()
     };
@@ -203,6 +204,17 @@ public class AgentTests
         foreach (var options in bad)
             Assert.Throws<InvalidDataException>(() => AgentOptions.Parse(System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(options, System.Text.Json.JsonSerializerOptions.Web)));
         Assert.Throws<InvalidDataException>(() => AgentOptions.Parse("{\"role\":"u8.ToArray()));
+    }
+
+    [Fact]
+    public async Task AClientThatCannotBindItsDirectPortReleasesItsLocalShimPort()
+    {
+        using var taken = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+        taken.Bind(new IPEndPoint(IPAddress.Any, 0));
+        var options = TestPairs.Options("client", Guid.NewGuid(), 1000, 2000, directListenPort: TestPairs.PortOf(taken));
+        await Assert.ThrowsAsync<SocketException>(() => OpaqueRelayClient.CreateAsync(options, _ => { }));
+        using var shim = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+        shim.Bind(new IPEndPoint(IPAddress.Loopback, options.LocalShimPort));
     }
 
     [Fact]

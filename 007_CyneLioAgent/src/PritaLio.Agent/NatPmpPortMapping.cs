@@ -84,10 +84,10 @@ public sealed class NatPmpPortMapping : IAsyncDisposable {
         var response = new byte[16];
         // RFC 6886 retry schedule: 250 ms doubling, bounded here to four tries.
         for (var attempt = 0; attempt < 4; attempt++) {
-            await socket.SendToAsync(request, SocketFlags.None, gateway, cancellationToken).ConfigureAwait(false);
-            using var wait = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
-            wait.CancelAfter(TimeSpan.FromMilliseconds(250 << attempt));
             try {
+                await socket.SendToAsync(request, SocketFlags.None, gateway, cancellationToken).ConfigureAwait(false);
+                using var wait = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+                wait.CancelAfter(TimeSpan.FromMilliseconds(250 << attempt));
                 var received = await socket.ReceiveFromAsync(response, SocketFlags.None, gateway, wait.Token).ConfigureAwait(false);
                 if (received.ReceivedBytes != 16 || response[0] != 0 || response[1] != 129 ||
                     BinaryPrimitives.ReadUInt16BigEndian(response.AsSpan(2)) != 0 ||

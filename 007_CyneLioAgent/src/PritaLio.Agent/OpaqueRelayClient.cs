@@ -54,11 +54,18 @@ public sealed class OpaqueRelayClient : IAsyncDisposable {
         _wireGuardEndpoint = new IPEndPoint(IPAddress.Loopback, options.WireGuardListenPort);
         _directPath = new DirectPathState(options.PairId, _role);
         _localSocket = CreateDatagramSocket(AddressFamily.InterNetwork, options);
-        _localSocket.Bind(new IPEndPoint(IPAddress.Loopback, options.LocalShimPort));
-        _relaySocket = CreateDatagramSocket(relayEndpoint.AddressFamily, options);
-        _relaySocket.Bind(new IPEndPoint(
-            relayEndpoint.AddressFamily == AddressFamily.InterNetworkV6 ? IPAddress.IPv6Any : IPAddress.Any,
-            options.DirectListenPort));
+        try {
+            _localSocket.Bind(new IPEndPoint(IPAddress.Loopback, options.LocalShimPort));
+            _relaySocket = CreateDatagramSocket(relayEndpoint.AddressFamily, options);
+            _relaySocket.Bind(new IPEndPoint(
+                relayEndpoint.AddressFamily == AddressFamily.InterNetworkV6 ? IPAddress.IPv6Any : IPAddress.Any,
+                options.DirectListenPort));
+        } catch {
+            _relaySocket?.Dispose();
+            _localSocket.Dispose();
+            _directPath.Dispose();
+            throw;
+        }
     }
 
     public long ForwardedPackets => Interlocked.Read(ref _forwardedPackets);
