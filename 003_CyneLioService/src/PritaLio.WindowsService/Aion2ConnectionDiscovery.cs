@@ -354,6 +354,18 @@ internal static class Aion2ConnectionDiscovery
                 AfInet,
                 TcpTableClass.OwnerPidAll,
                 reserved: 0);
+            while (status == ErrorInsufficientBuffer)
+            {
+                // Connections opened since the sizing call; size holds the larger length now.
+                table = Marshal.ReAllocHGlobal(table, size);
+                status = GetExtendedTcpTable(
+                    table,
+                    ref size,
+                    order: true,
+                    AfInet,
+                    TcpTableClass.OwnerPidAll,
+                    reserved: 0);
+            }
             if (status != NoError)
                 throw new InvalidOperationException(
                     $"Windows could not read the TCP table ({status}).");
