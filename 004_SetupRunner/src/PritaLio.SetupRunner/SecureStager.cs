@@ -90,8 +90,8 @@ internal static class SecureStager
                 CopyAndVerify(locked, destinationPath, entry.Value);
                 ProtectFile(destinationPath);
                 var destinationHandle = OpenLockedRegularFile(destinationPath);
-                VerifyHash(destinationHandle, entry.Value, entry.Key);
                 handles.Add(entry.Key, destinationHandle);
+                VerifyHash(destinationHandle, entry.Value, entry.Key);
             }
 
             sourceManifest.Position = 0;
@@ -99,8 +99,8 @@ internal static class SecureStager
             CopyAndVerify(sourceManifest, destinationManifest, arguments.ExpectedManifestSha256);
             ProtectFile(destinationManifest);
             var manifestHandle = OpenLockedRegularFile(destinationManifest);
-            VerifyHash(manifestHandle, arguments.ExpectedManifestSha256, ManifestFileName);
             handles.Add(ManifestFileName, manifestHandle);
+            VerifyHash(manifestHandle, arguments.ExpectedManifestSha256, ManifestFileName);
 
             ValidateFlatDestinationLayout(stagingDirectory, manifestEntries);
             EnsureAdministratorOnlySecurity(new DirectoryInfo(stagingDirectory).GetAccessControl());
