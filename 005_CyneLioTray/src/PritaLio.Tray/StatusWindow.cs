@@ -165,6 +165,7 @@ internal sealed class StatusWindow : Form
 
         FormClosing += (_, eventArgs) =>
         {
+            if (eventArgs.CloseReason is CloseReason.WindowsShutDown or CloseReason.ApplicationExitCall) return;
             eventArgs.Cancel = true;
             Hide();
         };
@@ -175,7 +176,7 @@ internal sealed class StatusWindow : Form
         _busy = busy;
         _enableButton.Enabled = enableAvailable;
         _disableButton.Enabled = disableAvailable;
-        _leakProtection.Enabled = !busy && _clientRole && _authenticated;
+        _leakProtection.Enabled = !busy && _clientRole && _authenticated && !_aion2Only.Checked;
         _aion2Only.Enabled = !busy && _clientRole && _authenticated;
         _createCustomerCode.Enabled = !busy && _clientRole && _authenticated;
         _revokeCustomerPair.Enabled = !busy && _clientRole && _authenticated;
@@ -205,6 +206,7 @@ internal sealed class StatusWindow : Form
         _createAccount.Enabled = !_authenticationBusy;
         _manageAccounts.Enabled = !_authenticationBusy;
         _createCustomerCode.Enabled = !_busy && _clientRole && authenticated;
+        _leakProtection.Enabled = !_busy && _clientRole && authenticated && !_aion2Only.Checked;
         _aion2Only.Enabled = !_busy && _clientRole && authenticated;
         _revokeCustomerPair.Enabled = !_busy && _clientRole && authenticated;
     }

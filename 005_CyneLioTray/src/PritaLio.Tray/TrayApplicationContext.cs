@@ -1203,6 +1203,10 @@ internal sealed class TrayApplicationContext : ApplicationContext
             MessageBox.Show("관리자 권한 요청을 취소하여 업데이트하지 않았습니다.", "Roze VPN 업데이트",
                 MessageBoxButtons.OK, MessageBoxIcon.Information);
         }
+        catch (InvalidOperationException exception)
+        {
+            MessageBox.Show(exception.Message, "Roze VPN 업데이트", MessageBoxButtons.OK, MessageBoxIcon.Error);
+        }
     }
 
     private void SetUpdateUiState()
