@@ -347,24 +347,16 @@ internal static class Aion2ConnectionDiscovery
         var table = Marshal.AllocHGlobal(size);
         try
         {
-            status = GetExtendedTcpTable(
+            while ((status = GetExtendedTcpTable(
                 table,
                 ref size,
                 order: true,
                 AfInet,
                 TcpTableClass.OwnerPidAll,
-                reserved: 0);
-            while (status == ErrorInsufficientBuffer)
+                reserved: 0)) == ErrorInsufficientBuffer)
             {
                 // Connections opened since the sizing call; size holds the larger length now.
                 table = Marshal.ReAllocHGlobal(table, size);
-                status = GetExtendedTcpTable(
-                    table,
-                    ref size,
-                    order: true,
-                    AfInet,
-                    TcpTableClass.OwnerPidAll,
-                    reserved: 0);
             }
             if (status != NoError)
                 throw new InvalidOperationException(
